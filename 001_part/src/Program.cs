@@ -25,7 +25,7 @@ static class ClientUninstallation {
     string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
     // Both a run from the install folder and a run from one of its "uninstall-" plus 32 hex stage
     // folders resolve to the same Program Files root.
-    foreach (string directory in new[] { "EveSicCentral" }) {
+    foreach (string directory in new[] { "CyvoNixCentral" }) {
       string candidate = Path.Combine(programFiles, directory);
       if (string.Equals(current, candidate, StringComparison.OrdinalIgnoreCase)
           || (string.Equals(Path.GetDirectoryName(current), candidate, StringComparison.OrdinalIgnoreCase)
@@ -33,7 +33,7 @@ static class ClientUninstallation {
         return candidate;
       }
     }
-    return Path.Combine(programFiles, "EveSicCentral");
+    return Path.Combine(programFiles, "CyvoNixCentral");
   }
 
   internal static string PowerShell {
@@ -85,7 +85,7 @@ static class ClientUninstallation {
     }
     return RunScript(script, keepData,
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                     "EveSicCentral", "Installer"), report);
+                     "CyvoNixCentral", "Installer"), report);
   }
 
   internal static UninstallResult RunScript(string script, bool keepData, string logs, Action<int, string> report) {

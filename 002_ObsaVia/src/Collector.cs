@@ -313,7 +313,7 @@ public sealed class Collector
                 // sessão duplicada, usuário incompleto ou outra instabilidade do
                 // gravador não deve exigir uma intervenção separada no Pi.
                 state = "awaiting_reconnection";
-                Record("login_failed", new { sdkError, error, authFailed = true });
+                Record("login_failed", new { sdkError, error, authFailed = false });
                 return;
             }
             // Any other login error writes the auth latch. Run reads it at start, so the failure
@@ -321,7 +321,7 @@ public sealed class Collector
             authFailed = true;
             state = "login_failed_manual_restart_required";
             AtomicJson(AuthLatch, new { failedAtUtc = DateTime.UtcNow.ToString("o") });
-            Record("login_failed", new { sdkError, error, authFailed = false });
+            Record("login_failed", new { sdkError, error, authFailed = true });
             return;
         }
         if (!SerialMatches(config, device.Serial))
@@ -749,11 +749,11 @@ public sealed class Collector
         collector.serialRetryAvailable = true;
         Assert(collector.TakeSerialRetry() && !collector.TakeSerialRetry());
         dynamic.RegistrationId = "CYVONIX-" + SelectedDevice.Replace("-", "")[..23];
-        Assert(dynamic.RegistrationId.Length == 30);
+        Assert(dynamic.RegistrationId.Length == 31);
         Assert(MayAuthenticate(dynamic, dynamic.RegistrationId, "203.0.113.20"));
         // A fronteira explícita do v137-register é o UUID sem hífens truncado em 23 caracteres.
         dynamic.RegistrationId = "CYVONIX-" + SelectedDevice.Replace("-", "")[..23];
-        Assert(dynamic.RegistrationId.Length == 30);
+        Assert(dynamic.RegistrationId.Length == 31);
         Assert(MayAuthenticate(dynamic, dynamic.RegistrationId, "203.0.113.20"));
         dynamic.ExpectedSerial = "";
         Assert(!MayAuthenticate(dynamic, dynamic.RegistrationId, "198.51.100.10"));
