@@ -436,30 +436,30 @@ LLONG CLIENT_DownloadByTimeEx(LLONG login, int channel, int type, NET_TIME *star
     return handle;
 }
 
+/* The download table's slot of a handle, or -1; the caller holds the lock. */
+static int download(LLONG handle)
+{
+    for (int i = 0; i < 64; i++)
+        if (handle && downloads[i].handle == handle) return i;
+    return -1;
+}
+
 BOOL CLIENT_GetDownloadPos(LLONG handle, int *total, int *position)
 {
     pthread_mutex_lock(&lock);
-    int found = 0;
-    for (int i = 0; i < 64 && !found; i++)
-        if (handle && downloads[i].handle == handle) {
-            *total = *position = (int)downloads[i].size;
-            found = 1;
-        }
+    int slot = download(handle);
+    if (slot >= 0) *total = *position = (int)downloads[slot].size;
     pthread_mutex_unlock(&lock);
-    return found;
+    return slot >= 0;
 }
 
 BOOL CLIENT_StopDownload(LLONG handle)
 {
     pthread_mutex_lock(&lock);
-    int found = 0;
-    for (int i = 0; i < 64; i++)
-        if (handle && downloads[i].handle == handle) {
-            downloads[i].handle = 0;
-            found = 1;
-        }
+    int slot = download(handle);
+    if (slot >= 0) downloads[slot].handle = 0;
     pthread_mutex_unlock(&lock);
-    return found;
+    return slot >= 0;
 }
 
 LLONG CLIENT_RealPlayEx(LLONG login, int channel, void *window, int type)

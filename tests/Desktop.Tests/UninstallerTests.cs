@@ -63,12 +63,10 @@ public sealed class UninstallerTests : IDisposable {
 
   [Fact]
   public void KeepDataRunRemovesTheProgramAndKeepsData() {
-    {
-      UninstallerWindow window = Window(false);
-      Assert.Equal("Desinstalação concluída", Finish(window));
-      Assert.Equal(0, window.ExitCode);
-      Assert.Equal(100, Desktop.Find<ProgressBar>(window, "UninstallProgress").Value);
-    }
+    UninstallerWindow window = Window(false);
+    Assert.Equal("Desinstalação concluída", Finish(window));
+    Assert.Equal(0, window.ExitCode);
+    Assert.Equal(100, Desktop.Find<ProgressBar>(window, "UninstallProgress").Value);
     Assert.False(File.Exists(Path.Combine(root, "Uninstall.exe")));
     Assert.False(Directory.Exists(Path.Combine(root, "receptor")));
     Assert.True(File.Exists(Path.Combine(root, "Data", "eventos.db")));
@@ -80,21 +78,17 @@ public sealed class UninstallerTests : IDisposable {
 
   [Fact]
   public void DeleteDataRunsOnlyOnceConfirmed() {
-    {
-      UninstallerWindow refused = Window(false);
-      Desktop.Find<CheckBox>(refused, "KeepData").Checked = false;
-      Desktop.Find<Button>(refused, "UninstallPrimary").PerformClick();
-      Application.DoEvents();
-      Assert.Equal("Desinstalar o EveSic?", Desktop.Find<Label>(refused, "UninstallHeading").Text);
-    }
+    UninstallerWindow refused = Window(false);
+    Desktop.Find<CheckBox>(refused, "KeepData").Checked = false;
+    Desktop.Find<Button>(refused, "UninstallPrimary").PerformClick();
+    Application.DoEvents();
+    Assert.Equal("Desinstalar o EveSic?", Desktop.Find<Label>(refused, "UninstallHeading").Text);
     Assert.Equal(1, confirmations);
     Assert.True(File.Exists(Path.Combine(root, "Uninstall.exe")));
     Assert.False(Directory.Exists(logs));
-    {
-      UninstallerWindow accepted = Window(true);
-      Desktop.Find<CheckBox>(accepted, "KeepData").Checked = false;
-      Assert.Equal("Desinstalação concluída", Finish(accepted));
-    }
+    UninstallerWindow accepted = Window(true);
+    Desktop.Find<CheckBox>(accepted, "KeepData").Checked = false;
+    Assert.Equal("Desinstalação concluída", Finish(accepted));
     Assert.Equal(2, confirmations);
     Assert.False(Directory.Exists(Path.Combine(root, "Data")));
     Assert.False(File.Exists(Path.Combine(root, "Uninstall.exe")));
@@ -107,13 +101,11 @@ public sealed class UninstallerTests : IDisposable {
     Directory.CreateDirectory(busy);
     Process.Start("mount", "-t tmpfs none '" + busy + "'").WaitForExit();
     try {
-      {
       UninstallerWindow window = Window(false);
-        Assert.Equal("Não foi possível concluir", Finish(window));
-        Assert.Equal(1, window.ExitCode);
-        Assert.StartsWith("Device or resource busy", Desktop.Find<Label>(window, "UninstallDescription").Text);
-        Assert.True(Desktop.Find<LinkLabel>(window, "UninstallDetails").Visible);
-      }
+      Assert.Equal("Não foi possível concluir", Finish(window));
+      Assert.Equal(1, window.ExitCode);
+      Assert.StartsWith("Device or resource busy", Desktop.Find<Label>(window, "UninstallDescription").Text);
+      Assert.True(Desktop.Find<LinkLabel>(window, "UninstallDetails").Visible);
     } finally {
       Process.Start("umount", "'" + busy + "'").WaitForExit();
     }
