@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 export DEBIAN_FRONTEND=noninteractive
 apt-get update -q
-apt-get install -y -q mono-complete xvfb xauth ffmpeg gcc iproute2 util-linux
+apt-get install -y -q mono-complete xvfb xauth ffmpeg gcc iproute2 bsdutils
 [ -x /opt/pwsh/pwsh ] || dotnet tool install PowerShell --version 7.6.10 --tool-path /opt/pwsh
 
 install -d /var/lib/cyvonix-netsdk/sdk

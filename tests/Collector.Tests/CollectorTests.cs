@@ -29,12 +29,9 @@ public sealed class CollectorTests
 
     private static int Configure(Device device, string password)
     {
-        var info = new ProcessStartInfo("script") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        var info = new ProcessStartInfo("script") { RedirectStandardInput = true };
         foreach (var word in new[] { "-qec", $"dotnet {Path.Combine(AppContext.BaseDirectory, "ObsaVia.dll")} --device {device.Id} --configure", "/dev/null" }) info.ArgumentList.Add(word);
         using var process = Process.Start(info)!;
-        var screen = "";
-        process.OutputDataReceived += (_, line) => screen += line.Data;
-        process.BeginOutputReadLine();
         Thread.Sleep(1500);
         process.StandardInput.Write("\r");
         process.StandardInput.Flush();
@@ -163,9 +160,9 @@ public sealed class CollectorTests
         Assert.Equal(1, Run("--device", "6f9f8e7f-819a-463c-a965-2cad35e7a8d4"));
     }
 
-    private static void Job(Device device, string id, object job)
+    /// <summary>Writes a job whole, so the collector never reads half of it.</summary>
+    private static void Job(string jobs, string id, object job)
     {
-        var jobs = Path.Combine(device.Private, "media-jobs");
         Directory.CreateDirectory(jobs);
         File.WriteAllText(Path.Combine(jobs, id + ".tmp"), System.Text.Json.JsonSerializer.Serialize(job));
         File.Move(Path.Combine(jobs, id + ".tmp"), Path.Combine(jobs, id + ".json"));
@@ -187,9 +184,10 @@ public sealed class CollectorTests
         recorder.Send("REGISTER V137");
         WaitFor(() => device.Records("authenticated").Count == 1);
         string snapshot = Guid.NewGuid().ToString(), video = Guid.NewGuid().ToString(), failing = Guid.NewGuid().ToString();
-        Job(device, snapshot, new { id = snapshot, kind = "snapshot", channel = 1 });
-        Job(device, video, new { id = video, kind = "video", channel = 1, fromUtc = DateTime.UtcNow.AddSeconds(-30).ToString("o"), toUtc = DateTime.UtcNow.AddSeconds(-10).ToString("o"), expiresAtUtc = DateTime.UtcNow.AddMinutes(30).ToString("o") });
-        Job(device, failing, new { id = failing, kind = "snapshot", channel = 2 });
+        var jobs = Path.Combine(device.Private, "media-jobs");
+        Job(jobs, snapshot, new { id = snapshot, kind = "snapshot", channel = 1 });
+        Job(jobs, video, new { id = video, kind = "video", channel = 1, fromUtc = DateTime.UtcNow.AddSeconds(-30).ToString("o"), toUtc = DateTime.UtcNow.AddSeconds(-10).ToString("o"), expiresAtUtc = DateTime.UtcNow.AddMinutes(30).ToString("o") });
+        Job(jobs, failing, new { id = failing, kind = "snapshot", channel = 2 });
         var media = Path.Combine(device.Root, "media");
         WaitFor(() => new[] { snapshot, video, failing }.All(id => File.Exists(Path.Combine(media, id + ".json"))));
         var metadata = Json(Path.Combine(media, snapshot + ".json"));
@@ -223,7 +221,7 @@ public sealed class CollectorTests
         Directory.CreateDirectory(jobs);
         var lease = Path.Combine(jobs, id + ".lease");
         File.WriteAllText(lease, "");
-        File.WriteAllText(Path.Combine(jobs, id + ".json"), System.Text.Json.JsonSerializer.Serialize(new { id, deviceId = device.Id, channel = 1, expiresAtUtc = DateTime.UtcNow.AddSeconds(100).ToString("o") }));
+        Job(jobs, id, new { id, deviceId = device.Id, channel = 1, expiresAtUtc = DateTime.UtcNow.AddSeconds(100).ToString("o") });
         var status = Path.Combine(device.Root, "media", id + ".status.json");
         var output = Path.Combine(device.Root, "media", id + ".mp4");
         WaitFor(() => File.Exists(status) && Json(status).GetProperty("state").GetString() == "streaming");
