@@ -590,7 +590,7 @@ public sealed class Collector
             Directory.CreateDirectory(PrivateRoot);
             // The file is created with owner read and write only, under a temporary name, and then
             // moved over the old file. A failed write never replaces the stored credential.
-            using (var stream = new FileStream(SecretPath + ".tmp", new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite })) stream.Write(clear);
+            using (var stream = new FileStream(SecretPath + ".tmp", new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite })) stream.Write(ProtectedData.Protect(clear, null, DataProtectionScope.LocalMachine));
         }
         finally
         {
@@ -803,7 +803,7 @@ public sealed class Collector
         }
         // Metadata is written for success and failure alike, so every job that reaches here ends
         // with a final status.
-        AtomicJson(Path.Combine(MediaRoot, job.id + ".json"), new { id = job.id, deviceId = config.DeviceId, channel = job.channel, kind = job.kind, status = error is null ? "ready" : "failed", error, fileName = extension, byteLength = size, sha256 = digest, capturedAtUtc = DateTime.UtcNow.ToString("o"), expiresAtUtc = job.expiresAtUtc });
+        AtomicJson(Path.Combine(MediaRoot, job.id + ".json"), new { id = job.id, deviceId = config.DeviceId, channel = job.channel, kind = job.kind, status = error is null ? "ready" : "failed", error, fileName = Path.GetFileName(file), byteLength = size, sha256 = digest, capturedAtUtc = DateTime.UtcNow.ToString("o"), expiresAtUtc = job.expiresAtUtc });
         if (error is not null && File.Exists(file)) File.Delete(file);
         currentMedia = null;
         // A pending snapshot is cleared so a late frame for this job cannot be taken by the next

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Encodings.Web;
@@ -107,9 +109,35 @@ namespace ObsaVia
         }
     }
     public enum DataProtectionScope { CurrentUser = 0, LocalMachine = 1 }
+    /// <summary>
+    /// AES-GCM under a random 256-bit key kept in a file that only its owner reads: the machine's key
+    /// in the base root's private folder, or the user's own. The entropy is authenticated with the
+    /// data. The result is the nonce (12 bytes), the tag (16) and the cipher text.
+    /// </summary>
     public static class ProtectedData
     {
-        public static byte[] Protect(byte[] data, byte[] entropy, DataProtectionScope scope) { return (byte[])data.Clone(); }
-        public static byte[] Unprotect(byte[] data, byte[] entropy, DataProtectionScope scope) { return (byte[])data.Clone(); }
+        public static byte[] Protect(byte[] data, byte[] entropy, DataProtectionScope scope)
+        {
+            var result = new byte[28 + data.Length];
+            RandomNumberGenerator.Fill(result.AsSpan(0, 12));
+            using (var aes = new AesGcm(Key(scope), 16)) aes.Encrypt(result.AsSpan(0, 12), data, result.AsSpan(28), result.AsSpan(12, 16), entropy);
+            return result;
+        }
+        public static byte[] Unprotect(byte[] data, byte[] entropy, DataProtectionScope scope)
+        {
+            var result = new byte[data.Length - 28];
+            using (var aes = new AesGcm(Key(scope), 16)) aes.Decrypt(data.AsSpan(0, 12), data.AsSpan(28), data.AsSpan(12, 16), result, entropy);
+            return result;
+        }
+        private static byte[] Key(DataProtectionScope scope)
+        {
+            var path = scope == DataProtectionScope.LocalMachine ? Path.Combine(Collector.BaseRoot, "private", "machine.key") : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObsaVia", "user.key");
+            if (!File.Exists(path))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                using (var stream = new FileStream(path, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite })) stream.Write(RandomNumberGenerator.GetBytes(32));
+            }
+            return File.ReadAllBytes(path);
+        }
     }
 }

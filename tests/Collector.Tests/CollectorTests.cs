@@ -51,13 +51,24 @@ public sealed class CollectorTests
         File.WriteAllText(latch, "{}");
         Assert.Equal(0, Configure(device, "nova-senha"));
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(secret));
-        Assert.Contains("nova-senha", File.ReadAllText(secret));
+        Assert.DoesNotContain("nova-senha", File.ReadAllText(secret));
         Assert.False(File.Exists(latch));
 
         // An empty password is refused and the stored credential stays.
+        var stored = File.ReadAllBytes(secret);
         Assert.Equal(1, Configure(device, ""));
         Assert.Equal("InvalidOperationException", Json(Path.Combine(device.Root, "failure.json")).GetProperty("reason").GetString());
-        Assert.Contains("nova-senha", File.ReadAllText(secret));
+        Assert.Equal(stored, File.ReadAllBytes(secret));
+
+        // The service logs in with the stored credential.
+        device.Start();
+        using (var recorder = new Recorder(device.Port, Recorder.Answer))
+        {
+            recorder.Send("REGISTER V137");
+            WaitFor(() => device.Records("authenticated").Count == 1);
+            Assert.Contains("LOGIN admin nova-senha", recorder.Requests);
+        }
+        Assert.Equal(0, device.Stop());
     }
 
     [Fact]

@@ -97,7 +97,7 @@ public sealed class Device : IDisposable
     {
         Directory.CreateDirectory(Private);
         File.WriteAllText(Path.Combine(Private, "v137.json"), JsonSerializer.Serialize(new { deviceId = Id, registrationId = "V137", peerPolicy = "fixed", allowedPeerAddress = peer, registrationOnly = peer is null, listenAddress = listen, listenPort = Port }));
-        File.WriteAllText(Path.Combine(Private, "v137.dpapi"), "{\"Username\":\"admin\",\"Password\":\"segredo\"}");
+        File.WriteAllBytes(Path.Combine(Private, "v137.dpapi"), ProtectedData.Protect(Encoding.UTF8.GetBytes("{\"Username\":\"admin\",\"Password\":\"segredo\"}"), null!, DataProtectionScope.LocalMachine));
     }
 
     public Process Start(params string[] arguments)
