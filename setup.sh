@@ -12,11 +12,11 @@ apt-get install -y -q mono-complete xvfb xauth ffmpeg gcc iproute2 bsdutils
 install -d /var/lib/cyvonix-netsdk/sdk
 install -d -m 700 /var/lib/cyvonix-netsdk/private
 gcc -shared -fPIC -O2 -o /var/lib/cyvonix-netsdk/sdk/libdhnetsdk.so stubs/netsdk/netsdk.c -lpthread
-[ -f /var/lib/cyvonix-netsdk/private/v137.json ] || install -m 600 002_ObsaVia/v137.json /var/lib/cyvonix-netsdk/private/
+[ -f /var/lib/cyvonix-netsdk/private/v137.json ] || install -m 600 ObsaVia/v137.json /var/lib/cyvonix-netsdk/private/
 
 dotnet build CyvoNix.slnx -c Release
 
 mkdir -p run/WindowsPowerShell/v1.0
 ln -sfn /opt/pwsh/pwsh run/WindowsPowerShell/v1.0/powershell.exe
 ln -sfn /opt/pwsh/pwsh 'run/WindowsPowerShell\v1.0\powershell.exe'
-cp 003_part/bin/Release/net48/Setup.exe run/
+cp Setup/bin/Release/net48/Setup.exe run/

@@ -101,7 +101,7 @@ public sealed class CollectorTests
     {
         var settings = Path.Combine(BaseRoot, "private", "v137.json");
         var saved = File.Exists(settings) ? File.ReadAllText(settings) : null;
-        var shipped = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../../002_ObsaVia/v137.json"));
+        var shipped = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../../ObsaVia/v137.json"));
         File.WriteAllText(settings, shipped.Replace("\"0.0.0.0\"", "\"127.0.0.1\"").Replace("9500", Port().ToString()));
         try
         {
