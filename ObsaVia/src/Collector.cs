@@ -13,7 +13,7 @@ namespace ObsaVia;
 
 public sealed class Collector
 {
-    public static string Root = "/var/lib/cyvonix-netsdk";
+    public static string Root = BaseRoot;
     public static string SelectedDevice = "6f9f8e7f-819a-463c-a965-2cad35e7a8d4";
     public const string BaseRoot = "/var/lib/cyvonix-netsdk";
     public static void SelectDevice(string id)
@@ -95,7 +95,7 @@ public sealed class Collector
         if (login == 0 || !subscribed || device.Channels < 1 || DateTime.UtcNow < nextCameraQuery) return;
         try
         {
-            var name = ReadCameraName(sdk!.GetConfig, sdk.GetNewConfig, login, nextCameraChannel);
+            var name = ReadCameraName(sdk.GetConfig, sdk.GetNewConfig, login, nextCameraChannel);
             if (name is not null) cameraNames[nextCameraChannel + 1] = name;
         }
         catch { Record("camera_name_query_failed", new { channel = nextCameraChannel + 1 }); }
@@ -117,7 +117,7 @@ public sealed class Collector
         if (login == 0 || model is not null || DateTime.UtcNow < nextModelQuery) return;
         // Evita repetir uma resposta não suportada a cada segundo do loop de alarmes.
         nextModelQuery = DateTime.UtcNow.AddMinutes(5);
-        try { model = ReadModel(sdk!.QueryState, login, device.Serial); }
+        try { model = ReadModel(sdk.QueryState, login, device.Serial); }
         catch { Record("model_query_failed", new { }); }
     }
 
@@ -176,7 +176,7 @@ public sealed class Collector
             observedCommand,
             listenAddress = config.ListenAddress,
             listenPort = config.ListenPort,
-            sdkVersion = "0x" + sdk!.Version().ToString("X8"),
+            sdkVersion = "0x" + sdk.Version().ToString("X8"),
             channels = device.Channels,
             model = login != 0 ? model : null,
             cameraNames = login != 0 ? cameraNames.OrderBy(entry => entry.Key).Select(entry => new { channel = entry.Key, name = entry.Value }).ToArray() : null,
@@ -214,7 +214,7 @@ public sealed class Collector
         if (currentMedia is not null) FinishMedia("Sessão encerrada durante captura");
         if (login != 0)
         {
-            if (subscribed) sdk!.StopEvents(login);
+            if (subscribed) sdk.StopEvents(login);
             sdk.Logout(login);
         }
         login = 0;
@@ -368,7 +368,7 @@ public sealed class Collector
         // configured expected serial.
         serialRetryAvailable = !string.IsNullOrWhiteSpace(config.ExpectedSerial);
         lastSubscriptionAttempt = DateTime.UtcNow;
-        subscribed = sdk!.StartEvents(login);
+        subscribed = sdk.StartEvents(login);
         state = subscribed ? "listening_events" : "subscription_failed";
         QueryModel();
         Record("authenticated", new { serial = device.Serial, channels = device.Channels, inputs = device.Inputs, disks = device.Disks, subscribed });
@@ -628,14 +628,14 @@ public sealed class Collector
         Assert(ModelText(" ") is null && ModelText("X") is null);
         Assert(ModelText("NVD\0 1432") is null && ModelText(new string('X', 101)) is null);
         int modelQueries = 0;
-        QueryStateFunction queryModel = new((long session, int type, IntPtr buffer, int length, ref int returned, int timeout) =>
+        QueryStateFunction queryModel = (long session, int type, IntPtr buffer, int length, ref int returned, int timeout) =>
         {
             Assert(session == 1 && type == 15 && length == 1004 && timeout == 1500);
             modelQueries++;
             Marshal.StructureToPtr(new DeviceVersion { Serial = "SERIAL", Model = "NVD 1432", DetailedModel = "NVD 1432-P", Reserved = new byte[192] }, buffer, false);
             returned = length;
             return true;
-        });
+        };
         Assert(ReadModel(queryModel, 1, "SERIAL") == "NVD 1432-P" && modelQueries == 1);
         Assert(ReadModel(queryModel, 1, "OTHER") is null && modelQueries == 2);
         Assert(ReadModel((long session, int type, IntPtr buffer, int length, ref int returned, int timeout) =>
@@ -658,7 +658,7 @@ public sealed class Collector
         Assert(CameraName("  Portão  ") == "Portão" && CameraName("A") == "A");
         Assert(CameraName("\0Entrada") is null && CameraName(new string('X', 101)) is null);
         int cameraQueries = 0;
-        GetConfigFunction cameraReader = new((session, type, channel, buffer, length, timeout, reserved) =>
+        GetConfigFunction cameraReader = (session, type, channel, buffer, length, timeout, reserved) =>
         {
             Assert(session == 1 && type == 1108 && channel == 1 && length == 260 && timeout == 1000 && reserved == IntPtr.Zero);
             Assert(Marshal.ReadInt32(buffer) == length);
@@ -666,27 +666,27 @@ public sealed class Collector
             var bytes = Encoding.UTF8.GetBytes("Portão lateral\0");
             Marshal.Copy(bytes, 0, IntPtr.Add(buffer, 4), bytes.Length);
             return true;
-        });
+        };
         Assert(ReadCameraName(cameraReader, null, 1, 1) == "Portão lateral" && cameraQueries == 1);
-        GetConfigFunction cameraFailure = new((_, _, _, _, _, _, _) => false);
-        GetNewConfigFunction cameraFallback = new((long session, string command, int channel, IntPtr buffer, int length, ref int error, int timeout) =>
+        GetConfigFunction cameraFailure = (_, _, _, _, _, _, _) => false;
+        GetNewConfigFunction cameraFallback = (long session, string command, int channel, IntPtr buffer, int length, ref int error, int timeout) =>
         {
             Assert(session == 1 && command == "ChannelTitle" && channel == 0 && length == 4096 && timeout == 1000);
             var bytes = Encoding.UTF8.GetBytes("{\"ChannelTitle\":{\"Name\":\"Recepção\"}}\0");
             Marshal.Copy(bytes, 0, buffer, bytes.Length);
             return true;
-        });
+        };
         Assert(ReadCameraName(cameraFailure, cameraFallback, 1, 0) == "Recepção");
         Assert(ReadCameraName(cameraFailure, null, 1, 0) is null);
         Assert(ReadCameraName(cameraReader, null, 0, 1) is null && cameraQueries == 1);
         Assert(ReadCameraName(cameraReader, null, 1, 256) is null && cameraQueries == 1);
         // Resposta SDK malformada não pode virar legenda de clipe.
-        GetNewConfigFunction invalidFallback = new((long session, string command, int channel, IntPtr buffer, int length, ref int error, int timeout) =>
+        GetNewConfigFunction invalidFallback = (long session, string command, int channel, IntPtr buffer, int length, ref int error, int timeout) =>
         {
             var bytes = Encoding.UTF8.GetBytes("{invalid}\0");
             Marshal.Copy(bytes, 0, buffer, bytes.Length);
             return true;
-        });
+        };
         Assert(ReadCameraName(null, invalidFallback, 1, 0) is null);
         var notifyFile = new byte[64];
         Buffer.BlockCopy(BitConverter.GetBytes(64), 0, notifyFile, 0, 4);
@@ -791,7 +791,7 @@ public sealed class Collector
         var extension = job.kind == "video" ? "dav" : "jpg";
         var file = Path.Combine(MediaRoot, job.id + "." + extension);
         // The download is stopped before the size check, so the file is no longer being written.
-        if (downloadHandle != 0) { sdk!.StopDownload(downloadHandle); downloadHandle = 0; }
+        if (downloadHandle != 0) { sdk.StopDownload(downloadHandle); downloadHandle = 0; }
         // Accepted files are 4 bytes to 64 MiB; anything else fails the job.
         if (error is null && (!File.Exists(file) || new FileInfo(file).Length is < 4 or > 64L * 1024 * 1024)) error = "Arquivo vazio ou acima do limite";
         string? digest = null; long size = 0;
@@ -819,7 +819,7 @@ public sealed class Collector
         if (config.RegistrationOnly) return;
         if (!mediaInitialized)
         {
-            sdk!.LoadMedia();
+            sdk.LoadMedia();
             snapCallback = (handle, data, size, encoding, serial, user) =>
             {
                 try
@@ -855,7 +855,7 @@ public sealed class Collector
                 int total = 0, position = 0;
                 // The clip is complete when the position reaches the total, or when the SDK
                 // reports -1.
-                if (sdk!.DownloadPosition(downloadHandle, ref total, ref position) && ((total > 0 && position >= total) || position == -1)) { FinishMedia(null); return; }
+                if (sdk.DownloadPosition(downloadHandle, ref total, ref position) && ((total > 0 && position >= total) || position == -1)) { FinishMedia(null); return; }
                 string partial = Path.Combine(MediaRoot, currentMedia.id + ".dav");
                 if (File.Exists(partial) && new FileInfo(partial).Length > 64L * 1024 * 1024) { FinishMedia("Vídeo acima do limite de 64 MB"); return; }
             }
@@ -899,7 +899,7 @@ public sealed class Collector
             if (job.kind == "video")
             {
                 var clock = new Clock();
-                if (!sdk!.DeviceClock(login, ref clock, 3000)) { FinishMedia("Não foi possível consultar o relógio do gravador"); return; }
+                if (!sdk.DeviceClock(login, ref clock, 3000)) { FinishMedia("Não foi possível consultar o relógio do gravador"); return; }
                 // Times are converted to the recorder's clock. For example, if it reads 30 s ahead
                 // of UTC, a 10:00:00–10:00:20 UTC request becomes 10:00:30–10:00:50 on the
                 // recorder.
@@ -907,7 +907,7 @@ public sealed class Collector
                 var sourceStart = Clock.From(DateTime.Parse(job.fromUtc!, null, DateTimeStyles.RoundtripKind).ToUniversalTime() + clockOffset);
                 var sourceEnd = Clock.From(DateTime.Parse(job.toUtc!, null, DateTimeStyles.RoundtripKind).ToUniversalTime() + clockOffset);
                 // Jobs use 1-based channels; the SDK uses 0-based.
-                downloadHandle = sdk!.Download(login, job.channel - 1, 0, ref sourceStart, ref sourceEnd, Path.Combine(MediaRoot, job.id + ".dav"), 0, 0, 0, 0, 0);
+                downloadHandle = sdk.Download(login, job.channel - 1, 0, ref sourceStart, ref sourceEnd, Path.Combine(MediaRoot, job.id + ".dav"), 0, 0, 0, 0, 0);
                 if (downloadHandle == 0) { FinishMedia("Gravação indisponível ou sem permissão (SDK " + sdk.Error().ToString("X8") + ")"); return; }
             }
             else
@@ -916,7 +916,7 @@ public sealed class Collector
                 // frames from earlier requests are ignored.
                 snapSerial = (snapSerial + 1) % 65535;
                 var parameters = new SnapParams { Channel = (uint)(job.channel - 1), Quality = 4, ImageSize = 2, Mode = 0, Serial = snapSerial, Reserved = new uint[4] };
-                if (!sdk!.Snap(login, ref parameters, 0)) { FinishMedia("Foto indisponível (SDK " + sdk.Error().ToString("X8") + ")"); return; }
+                if (!sdk.Snap(login, ref parameters, 0)) { FinishMedia("Foto indisponível (SDK " + sdk.Error().ToString("X8") + ")"); return; }
             }
             break;
         }
@@ -965,7 +965,7 @@ public sealed class Collector
         var job = liveJob; liveJob = null;
         // Interrompe o downstream antes do encoder para impedir escrita em
         // descritor já reciclado durante a finalização.
-        if (liveHandle != 0) { sdk!.LiveStop(liveHandle); liveHandle = 0; }
+        if (liveHandle != 0) { sdk.LiveStop(liveHandle); liveHandle = 0; }
         // Completing the queue ends the writer thread's loop.
         liveQueue?.CompleteAdding();
         if (liveEncoder is not null)
@@ -1024,7 +1024,7 @@ public sealed class Collector
             liveJob = job; liveFailed = false; liveLastData = DateTime.UtcNow;
             try
             {
-                sdk!.LoadLive();
+                sdk.LoadLive();
                 var ffmpeg = FfmpegPath;
                 if (!File.Exists(ffmpeg)) throw new IOException("FFMPEG_REQUIRED");
                 // The queue holds at most 32 chunks. When it is full, the callback marks failure
@@ -1037,7 +1037,7 @@ public sealed class Collector
                 // at -r 10 gives one keyframe per second. -frag_duration 500000 µs gives 0.5 s
                 // fragments.
                 liveEncoder = System.Diagnostics.Process.Start(startInfo)!;
-                liveEncoder!.ErrorDataReceived += (_, _) =>
+                liveEncoder.ErrorDataReceived += (_, _) =>
                 {
                     // Sem vídeo válido o demo termina em 15 s e não gera tráfego
                     // indefinido; os logs não contêm segredos nem dados do gravador.
@@ -1051,7 +1051,7 @@ public sealed class Collector
                     catch { liveFailed = true; }
                 }) { IsBackground = true };
                 liveWriter.Start();
-                liveHandle = sdk!.LivePlay(login, job.channel - 1, IntPtr.Zero, 3);
+                liveHandle = sdk.LivePlay(login, job.channel - 1, IntPtr.Zero, 3);
                 if (liveHandle == 0) throw new IOException("LIVE_CHANNEL_UNAVAILABLE");
                 // The handler is stored in a field so the delegate stays reachable while
                 // streaming. Chunks for another handle, or arriving before liveHandle is set, are
